@@ -39,12 +39,12 @@ namespace FLoad.Tests
                 File.Copy(file, target);
             }
             XDocument config = new XDocument(Config);
-            config.Descendants("setting").Single(s => (string)s.Attribute("name") == "ExportPath").Element("value").Value = ExportPath;
-            config.Descendants("appSettings").Elements().Single(a => (string)a.Attribute("key") == "StoreType").SetAttributeValue("value", storeType);
-            config.Descendants("appSettings").Elements().Single(a => (string)a.Attribute("key") == "StoreNumber").SetAttributeValue("value", storeNumber);
+            Entry(config, "setting", "name", "ExportPath").Element("value").Value = ExportPath;
+            Entry(config, "add", "key", "StoreType").SetAttributeValue("value", storeType);
+            Entry(config, "add", "key", "StoreNumber").SetAttributeValue("value", storeNumber);
             if (password != null)
             {
-                XElement app = config.Descendants("connectionStrings").Elements().Single(c => (string)c.Attribute("name") == "App");
+                XElement app = Entry(config, "add", "name", "App");
                 app.SetAttributeValue("connectionString", new SqlConnectionStringBuilder((string)app.Attribute("connectionString")) { Password = password }.ConnectionString);
             }
             config.Save(Path.Combine(root, "bin", "FLoad.dll.config"));
@@ -144,7 +144,15 @@ namespace FLoad.Tests
 
         private static string ConnectionString(string name)
         {
-            return (string)Config.Descendants("connectionStrings").Elements().Single(c => (string)c.Attribute("name") == name).Attribute("connectionString");
+            return (string)Entry(Config, "add", "name", name).Attribute("connectionString");
+        }
+
+        /// <summary>
+        /// The one config element with that tag whose attribute has that value.
+        /// </summary>
+        private static XElement Entry(XDocument config, string tag, string attribute, string value)
+        {
+            return config.Descendants(tag).Single(e => (string)e.Attribute(attribute) == value);
         }
     }
 }
