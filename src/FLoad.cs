@@ -190,7 +190,7 @@ namespace CydeRex
                 // becomes the plain number, for example 2201.
                 string query = item.Sql.Replace("%db%", item.ExtractDb == DbType.Sg ? saScsb.InitialCatalog : saSgDwScsb.InitialCatalog);
                 query = query.Replace("%storeid%", $"{storeId:g0}");
-                Process p = new Process();
+                using Process p = new Process();
                 ProcessStartInfo processInfo = new ProcessStartInfo(BCP_PRG);
                 string args = $"\"{query}\" QUERYOUT \"{Path.Combine(path, item.DestTable)}.dat\" -t {delimitChar} -c "
                      + $"-S {(item.ExtractDb == DbType.Sg ? saScsb.DataSource : saSgDwScsb.DataSource)} "
@@ -554,7 +554,7 @@ FROM
         /// <summary>
         /// Unzips the bundle beside itself, overwriting files there. It then empties every source
         /// table and reloads each one from its DestTable.dat. Every source needs a file in the
-        /// bundle, or bcp fails and an exception is thrown.
+        /// bundle, or the import stops before any table is emptied.
         /// </summary>
         private static bool ImportLoadData(List<LoadDataSource> sources, string file)
         {
@@ -562,6 +562,15 @@ FROM
 
             // the zip's folder now holds the load data files
             // (filename matches destination table name, extension will be .dat)
+
+            foreach (LoadDataSource item in sources)
+            {
+                if (!File.Exists($"{Path.Combine(Path.GetDirectoryName(file), item.DestTable)}.dat"))
+                {
+                    Log.Error($"File does not exist: {Path.Combine(Path.GetDirectoryName(file), item.DestTable)}.dat");
+                    return false;
+                }
+            }
 
             string connectString = App.Instance.Connection.AppConnectString;
             SqlConnectionStringBuilder saScsb = new SqlConnectionStringBuilder();
@@ -573,81 +582,86 @@ FROM
 
             using (SqlConnection conn = Shared.Biz.Utils.NewConnection(ConnectionType.CydeRexSqlAccount))
             {
-                // Triggers and constraints are switched off around the whole delete and load, and
-                // are switched back on only after the last table loads.
-                Data.MsSqlUtils.DisableTriggers(conn);
-                Data.MsSqlUtils.DisableConstraints(conn);
-
-                // delete from destination tables
-                for (int i = sources.Count - 1; i >= 0; i--)
+                try
                 {
-                    Log.Debug("delete all from {0}", sources[i].DestTable);
-                    // commandTimeout 0 means the delete has no time limit, so large tables can be
-                    // emptied.
-                    conn.Execute("DELETE FROM " + sources[i].DestTable, commandTimeout: 0);
-                    // Reseeds identity tables, so numbering starts again from the seed after the
-                    // table is emptied.
-                    if (sources[i].IdentityColumn)
-                        conn.Execute($"DBCC CHECKIDENT ({sources[i].DestTable}, RESEED, 0)");
-                }
+                    // Triggers and constraints are switched off around the whole delete and load, and
+                    // are switched back on after the last table loads, or when the delete or a load fails.
+                    Data.MsSqlUtils.DisableTriggers(conn);
+                    Data.MsSqlUtils.DisableConstraints(conn);
 
-                // import load data files
-                foreach (LoadDataSource item in sources)
+                    // delete from destination tables
+                    for (int i = sources.Count - 1; i >= 0; i--)
+                    {
+                        Log.Debug("delete all from {0}", sources[i].DestTable);
+                        // commandTimeout 0 means the delete has no time limit, so large tables can be
+                        // emptied.
+                        conn.Execute("DELETE FROM " + sources[i].DestTable, commandTimeout: 0);
+                        // Reseeds identity tables, so numbering starts again from the seed after the
+                        // table is emptied.
+                        if (sources[i].IdentityColumn)
+                            conn.Execute($"DBCC CHECKIDENT ({sources[i].DestTable}, RESEED, 0)");
+                    }
+
+                    // import load data files
+                    foreach (LoadDataSource item in sources)
+                    {
+                        //load .dat file
+                        Log.Debug($"import '{item.DestTable}'.dat");
+
+                        using Process p = new Process();
+                        ProcessStartInfo processInfo = new ProcessStartInfo(BCP_PRG);
+
+                        string args = string.Empty;
+                        // For identity tables, -E keeps the identity values from the file instead of
+                        // generating new ones, so rows that refer to those ids still match.
+                        if (!item.IdentityColumn)
+                        {
+                            // Every table loads into the application connection's catalog, whatever
+                            // ExtractDb it was exported from.
+                            args = $"{saScsb.InitialCatalog}..{item.DestTable} IN \"{Path.Combine(Path.GetDirectoryName(file), item.DestTable)}.dat\" -t {delimitChar} -c "
+                                 + $"-S {saScsb.DataSource} -U {saScsb.UserID} -P {saScsb.Password} ";
+                        }
+                        else
+                        {
+                            args = $"{saScsb.InitialCatalog}..{item.DestTable} IN \"{Path.Combine(Path.GetDirectoryName(file), item.DestTable)}.dat\" -t {delimitChar} -c -E "
+                                 + $"-S {saScsb.DataSource} -U {saScsb.UserID} -P {saScsb.Password} ";
+                        }
+
+                        sw.Reset();
+                        sw.Start();
+                        p.StartInfo = new ProcessStartInfo()
+                        {
+                            FileName = BCP_PRG,
+                            Arguments = args,
+                            RedirectStandardError = false,
+                            RedirectStandardOutput = true,      //this is needed for redirecting output to ReadLine
+                            UseShellExecute = false,            //needed for redirect
+                            WindowStyle = ProcessWindowStyle.Hidden,
+                            CreateNoWindow = false
+                        };
+
+                        bool x = p.Start();
+                        // Standard output is read fully before WaitForExit, for the same reason as in
+                        // the export.
+                        string stdOut = p.StandardOutput.ReadToEnd();
+                        p.WaitForExit();
+                        sw.Stop();
+                        Log.Debug($"     > {sw.Elapsed.Hours}h {sw.Elapsed.Minutes}m {sw.Elapsed.Seconds}.{sw.Elapsed.Milliseconds:0}s");
+
+                        int exitCode = p.ExitCode;
+                        if (exitCode != 0)
+                        {
+                            Log.Error("BCP error: Args:{args}, ExitCode:{exitCode}, StdOut:{stdOut}",
+                                args.Replace($"-P {saScsb.Password} ", "-P **** "), exitCode, stdOut);
+                            throw new Exception($"BCP failed: {stdOut}");
+                        }
+                    }
+                }
+                finally
                 {
-                    //load .dat file
-                    Log.Debug($"import '{item.DestTable}'.dat");
-
-                    Process p = new Process();
-                    ProcessStartInfo processInfo = new ProcessStartInfo(BCP_PRG);
-
-                    string args = string.Empty;
-                    // For identity tables, -E keeps the identity values from the file instead of
-                    // generating new ones, so rows that refer to those ids still match.
-                    if (!item.IdentityColumn)
-                    {
-                        // Every table loads into the application connection's catalog, whatever
-                        // ExtractDb it was exported from.
-                        args = $"{saScsb.InitialCatalog}..{item.DestTable} IN \"{Path.Combine(Path.GetDirectoryName(file), item.DestTable)}.dat\" -t {delimitChar} -c "
-                             + $"-S {saScsb.DataSource} -U {saScsb.UserID} -P {saScsb.Password} ";
-                    }
-                    else
-                    {
-                        args = $"{saScsb.InitialCatalog}..{item.DestTable} IN \"{Path.Combine(Path.GetDirectoryName(file), item.DestTable)}.dat\" -t {delimitChar} -c -E "
-                             + $"-S {saScsb.DataSource} -U {saScsb.UserID} -P {saScsb.Password} ";
-                    }
-
-                    sw.Reset();
-                    sw.Start();
-                    p.StartInfo = new ProcessStartInfo()
-                    {
-                        FileName = BCP_PRG,
-                        Arguments = args,
-                        RedirectStandardError = false,
-                        RedirectStandardOutput = true,      //this is needed for redirecting output to ReadLine
-                        UseShellExecute = false,            //needed for redirect
-                        WindowStyle = ProcessWindowStyle.Hidden,
-                        CreateNoWindow = false
-                    };
-
-                    bool x = p.Start();
-                    // Standard output is read fully before WaitForExit, for the same reason as in
-                    // the export.
-                    string stdOut = p.StandardOutput.ReadToEnd();
-                    p.WaitForExit();
-                    sw.Stop();
-                    Log.Debug($"     > {sw.Elapsed.Hours}h {sw.Elapsed.Minutes}m {sw.Elapsed.Seconds}.{sw.Elapsed.Milliseconds:0}s");
-
-                    int exitCode = p.ExitCode;
-                    if (exitCode != 0)
-                    {
-                        Log.Error("BCP error: Args:{args}, ExitCode:{exitCode}, StdOut:{stdOut}",
-                            args.Replace($"-P {saScsb.Password} ", "-P **** "), exitCode, stdOut);
-                        throw new Exception($"BCP failed: {stdOut}");
-                    }
+                    Data.MsSqlUtils.EnableTriggers(conn);
+                    Data.MsSqlUtils.EnableConstraints(conn);
                 }
-
-                Data.MsSqlUtils.EnableTriggers(conn);
-                Data.MsSqlUtils.EnableConstraints(conn);
             }
 
             return true;

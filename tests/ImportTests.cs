@@ -45,8 +45,19 @@ namespace FLoad.Tests
                 {
                     archive.GetEntry("Tag.dat").Delete();
                 }
+                Assert.Contains($"ERR] File does not exist: {Path.Combine(install.ExportPath, "Tag.dat")}", install.Run("", "-d", "in", "-f", zip));
+                Assert.Equal(new[] { "bread", "milk" }, Install.Rows("Product"));
+
+                // A load that fails still switches the triggers back on.
+                using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Update))
+                using (StreamWriter writer = new StreamWriter(archive.CreateEntry("Tag.dat").Open()))
+                {
+                    writer.Write("x¬bad\n");
+                }
+                Install.Execute(Install.AppDb, "CREATE OR REPLACE TRIGGER Checked BEFORE UPDATE ON Tag FOR EACH ROW EXECUTE FUNCTION suppress_redundant_updates_trigger()");
                 string output = install.Run("", "-d", "in", "-f", zip);
                 Assert.Contains("ERR] BCP error: Args:sg..Tag IN", output);
+                Assert.Equal(new[] { "O" }, Install.Rows("(SELECT tgenabled FROM pg_trigger WHERE tgname = 'checked') t"));
             }
         }
     }
