@@ -565,9 +565,10 @@ FROM
 
             foreach (LoadDataSource item in sources)
             {
-                if (!File.Exists($"{Path.Combine(Path.GetDirectoryName(file), item.DestTable)}.dat"))
+                string dat = $"{Path.Combine(Path.GetDirectoryName(file), item.DestTable)}.dat";
+                if (!File.Exists(dat))
                 {
-                    Log.Error($"File does not exist: {Path.Combine(Path.GetDirectoryName(file), item.DestTable)}.dat");
+                    Log.Error($"File does not exist: {dat}");
                     return false;
                 }
             }
