@@ -191,7 +191,6 @@ namespace CydeRex
                 string query = item.Sql.Replace("%db%", item.ExtractDb == DbType.Sg ? saScsb.InitialCatalog : saSgDwScsb.InitialCatalog);
                 query = query.Replace("%storeid%", $"{storeId:g0}");
                 using Process p = new Process();
-                ProcessStartInfo processInfo = new ProcessStartInfo(BCP_PRG);
                 string args = $"\"{query}\" QUERYOUT \"{Path.Combine(path, item.DestTable)}.dat\" -t {delimitChar} -c "
                      + $"-S {(item.ExtractDb == DbType.Sg ? saScsb.DataSource : saSgDwScsb.DataSource)} "
                      + $"-U {(item.ExtractDb == DbType.Sg ? saScsb.UserID : saSgDwScsb.UserID)} "
@@ -209,7 +208,7 @@ namespace CydeRex
                     CreateNoWindow = false
                 };
 
-                bool x = p.Start();
+                p.Start();
                 // Standard output is read to the end before waiting for exit, so bcp cannot block
                 // on a full output pipe.
                 string stdOut = p.StandardOutput.ReadToEnd();
@@ -610,7 +609,6 @@ FROM
                         Log.Debug($"import '{item.DestTable}'.dat");
 
                         using Process p = new Process();
-                        ProcessStartInfo processInfo = new ProcessStartInfo(BCP_PRG);
 
                         string args = string.Empty;
                         // For identity tables, -E keeps the identity values from the file instead of
@@ -641,7 +639,7 @@ FROM
                             CreateNoWindow = false
                         };
 
-                        bool x = p.Start();
+                        p.Start();
                         // Standard output is read fully before WaitForExit, for the same reason as in
                         // the export.
                         string stdOut = p.StandardOutput.ReadToEnd();
