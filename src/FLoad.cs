@@ -126,9 +126,9 @@ namespace CydeRex
             if (File.Exists(dest))
             {
                 bool more = true;
-                // 65 is 'A'. Each retry builds on the previous candidate, so names run ^A, then
+                // Each retry builds on the previous candidate, so names run ^A, then
                 // ^A^B, then ^A^B^C, until one is free.
-                int i = 65;
+                int i = 'A';
                 do
                 {
                     FileInfo fi = new FileInfo(dest);
